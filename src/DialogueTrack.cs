@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
-using UnityEngine.Audio;
 using UnityEngine.Playables;
-using UnityEngine.Rendering;
 using UnityEngine.Timeline;
 using UnityEngine.UI;
 using ZalroFen;

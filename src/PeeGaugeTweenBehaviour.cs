@@ -50,6 +50,6 @@ public sealed class PeeGaugeTweenBehaviour : PlayableBehaviour
         float t = duration > 1e-6 ? Mathf.Clamp01((float)(time / duration)) : 1f;
 
         float value = Mathf.Lerp(startValue, targetValue, t);
-        gauge.Set(value, updateViewIfVisibleOnly: false);
+        gauge.Set(value, updateAchievementValue: false);
     }
 }

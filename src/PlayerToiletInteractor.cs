@@ -2,7 +2,6 @@ using R3;
 using System;
 using System.Threading;
 using Cysharp.Threading.Tasks;
-using Febucci.UI;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;

@@ -240,7 +240,7 @@ public sealed class TitleLevelSelectorUI : MonoBehaviour, IInitializable
             }
             else
             {
-                levelText.text = string.Format(levelFormat, levelValue);
+                levelText.text = levelFormat.Replace("{" + LevelParamName + "}", levelValue);
             }
         }
 

@@ -1,7 +1,6 @@
 using DG.Tweening;
 using Febucci.TextAnimatorCore.Text;
 using Febucci.TextAnimatorForUnity;
-using Febucci.TextAnimatorForUnity.Rendering;
 using TMPro;
 using UnityEngine;
 using ZalroFen;

@@ -1,0 +1,65 @@
+// Runs the game as a new process would: a fresh load of the stand-ins, the game and the start (so every
+// static starts anew), with its own save folder, and returns what it printed.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public sealed class GameRun
+{
+    private static readonly string[] Isolated = { "Stubs", "Game", "Example", "R3", "Tests" };
+    private readonly Context context = new Context();
+
+    public string SaveDir { get; } = Path.Combine(Path.GetTempPath(), "cafe-tests", Guid.NewGuid().ToString("N"));
+
+    /// <summary>Starts the program on the typed lines and returns its output.</summary>
+    public string Play(params string[] lines) => Capture(() =>
+        context.Type("Example", "Program").GetMethod("Run").Invoke(null, new object[] { new StringReader(string.Join("\n", lines)) }));
+
+    /// <summary>Calls a static method of the tests inside this run, so it sees the run's own statics.</summary>
+    public string Call(Type type, string method, params object[] args) => Capture(() =>
+        context.Type("Tests", type.FullName).GetMethod(method, BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic).Invoke(null, args));
+
+    private string Capture(Action action)
+    {
+        TextWriter console = Console.Out;
+        var output = new StringWriter();
+        Console.SetOut(output);
+        try
+        {
+            context.Type("Stubs", "UnityEngine.Application").GetProperty("persistentDataPath").SetValue(null, SaveDir);
+            action();
+        }
+        catch (TargetInvocationException e)
+        {
+            throw new Exception(e.InnerException.Message + "\n--- output:\n" + output, e.InnerException);
+        }
+        finally
+        {
+            Console.SetOut(console);
+        }
+        return output.ToString();
+    }
+
+    /// <summary>The same save folder in a new run, as when the program starts again.</summary>
+    public GameRun Restart() => new GameRun(SaveDir);
+
+    public GameRun() { }
+    private GameRun(string saveDir) { SaveDir = saveDir; }
+
+    private sealed class Context : AssemblyLoadContext
+    {
+        public Context() : base(isCollectible: true) { }
+
+        public Type Type(string assembly, string name) => LoadFromAssemblyName(new AssemblyName(assembly)).GetType(name, true);
+
+        protected override Assembly Load(AssemblyName name)
+        {
+            if (Array.IndexOf(Isolated, name.Name) < 0) return null;
+            return LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll"));
+        }
+    }
+}
