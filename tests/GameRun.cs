@@ -44,6 +44,15 @@ public sealed class GameRun
         return output.ToString();
     }
 
+    /// <summary>Writes save data as an earlier session would have left it (Easy Save's file, JSON).</summary>
+    public GameRun Saved(int level, int maxLevel, bool invincible = false, bool ignoreTimeLimit = false)
+    {
+        Directory.CreateDirectory(SaveDir);
+        File.WriteAllText(Path.Combine(SaveDir, "SaveFile.es3"),
+            $"{{\"PlayData\":{{\"level\":{level}}},\"SystemData\":{{\"maxLevel\":{maxLevel},\"m_invincibleMode\":{(invincible ? "true" : "false")},\"m_ignoreTimeLimitGameOver\":{(ignoreTimeLimit ? "true" : "false")}}}}}");
+        return this;
+    }
+
     /// <summary>The same save folder in a new run, as when the program starts again.</summary>
     public GameRun Restart() => new GameRun(SaveDir);
 
