@@ -38,6 +38,8 @@ public static class Program
             try
             {
                 Execute(scene, words);
+                // A quit asked for between frames (a click) takes effect after the frame that follows.
+                if (EngineLoop.QuitRequested && words[0] != "wait") EngineLoop.Frame(FrameTime);
             }
             catch (Exception e) when (e is FormatException || e is IndexOutOfRangeException || e is ArgumentException)
             {

@@ -15,22 +15,7 @@ namespace ZalroFen
 
         void Awake()
         {
-            // A later duplicate destroys itself, so the first instance stays the only one.
-            if (Instance != null && Instance != this)
-            {
-                Destroy(gameObject);
-                return;
-            }
-
             Instance = this;
-        }
-
-        void OnDestroy()
-        {
-            if (Instance == this)
-            {
-                Instance = null;
-            }
         }
     }
 }
