@@ -119,4 +119,23 @@ public class TitleTests
         Assert.Equal("English|True|False", Step("LanguageRight"));
         Assert.Equal("English|True|False", Step("LanguageRight"));
     }
+
+    [Fact]
+    public void TogglingBeforeTheSystemDataIsLoadedChangesNothing() => new GameRun().Call(typeof(TitleTests), nameof(UnloadedToggleBody));
+
+    // Only the option is in the scene, so nothing has loaded the system data yet.
+    private static void UnloadedToggleBody()
+    {
+        var option = new GameObject("Option", typeof(TitleInvincibleModeOptionUI));
+        var right = new GameObject("Right", typeof(UnityEngine.UI.Image), typeof(UnityEngine.UI.Button));
+        var text = new GameObject("Text", typeof(TMPro.TextMeshProUGUI)).GetComponent<TMPro.TextMeshProUGUI>();
+        Scene.Set(option.GetComponent<TitleInvincibleModeOptionUI>(), "rightButton", right.GetComponent<UnityEngine.UI.Button>());
+        Scene.Set(option.GetComponent<TitleInvincibleModeOptionUI>(), "stateText", text);
+        EngineLoop.LoadScene(option, right, text.gameObject);
+        UnityEngine.EventSystems.UIEvents.Click(right);
+
+        Assert.Null(ZalroFen.DataManager.SystemData);
+        Assert.Equal("無敵モード：OFF", text.text);
+        Assert.False(File.Exists(Path.Combine(Application.persistentDataPath, "SaveFile.es3")));
+    }
 }

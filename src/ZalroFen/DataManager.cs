@@ -9,10 +9,10 @@ namespace ZalroFen
         const string SystemDataKey = "SystemData";
 
         /// <summary>
-        /// Defaults until the first load, so readers before GameDriver.Awake see level 1 and full volume.
+        /// Null until the first load; readers before GameDriver.Awake check for that.
         /// </summary>
-        public static PlayData PlayData { get; private set; } = new PlayData();
-        public static SystemData SystemData { get; private set; } = new SystemData();
+        public static PlayData PlayData { get; private set; }
+        public static SystemData SystemData { get; private set; }
 
         public static void LoadPlayData()
         {
