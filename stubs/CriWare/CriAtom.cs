@@ -18,10 +18,7 @@ namespace CriWare
         }
     }
 
-    public sealed class CriAtomCueSheet
-    {
-        public string name, acbFile, awbFile;
-    }
+    public sealed class CriAtomCueSheet { }
 
     public class CriAtom : MonoBehaviour
     {
@@ -29,12 +26,10 @@ namespace CriWare
         static readonly Dictionary<string, float> categoryVolumes = new Dictionary<string, float>();
 
         // Host: registers a cue sheet, as an entry of the CriAtom component's cue sheet list does.
-        public static CriAtomCueSheet AddCueSheet(string name, string acbFile, string awbFile)
+        public static void AddCueSheet(string name, string acbFile, string awbFile)
         {
-            var sheet = new CriAtomCueSheet { name = name, acbFile = acbFile, awbFile = awbFile };
-            sheets[name] = sheet;
+            sheets[name] = new CriAtomCueSheet();
             Debug.Log($"[CRI] cue sheet {name} loaded ({acbFile}, {awbFile})");
-            return sheet;
         }
 
         public static CriAtomCueSheet GetCueSheet(string name) => name != null && sheets.TryGetValue(name, out var s) ? s : null;
@@ -45,8 +40,8 @@ namespace CriWare
             Debug.Log($"[CRI] category {name} volume {volume:0.00}");
         }
 
-        // Host: the volume of a category (1 until set).
-        public static float GetCategoryVolume(string name) => categoryVolumes.TryGetValue(name, out var v) ? v : 1f;
+        // The volume of a category (1 until set), shown in the play and stop lines.
+        internal static float GetCategoryVolume(string name) => categoryVolumes.TryGetValue(name, out var v) ? v : 1f;
     }
 
     public class CriAtomEx
@@ -55,7 +50,6 @@ namespace CriWare
         {
             public string name;
             public uint id;
-            public float gameValue;
         }
 
         static readonly List<GameVariableInfo> variables = new List<GameVariableInfo>();
@@ -76,10 +70,7 @@ namespace CriWare
         {
             int i = variables.FindIndex(v => v.id == id);
             if (i < 0) return;
-            var v = variables[i];
-            v.gameValue = value;
-            variables[i] = v;
-            Debug.Log($"[CRI] game variable {v.name} = {value:0.00}");
+            Debug.Log($"[CRI] game variable {variables[i].name} = {value:0.00}");
         }
     }
 
@@ -96,7 +87,7 @@ namespace CriWare
     // A sound source: cues of the BGM and Env sheets loop until stopped; other cues end after 1 s of unscaled time.
     public class CriAtomSource : MonoBehaviour
     {
-        public enum Status { Stop, Prep, Playing, PlayEnd, Error }
+        public enum Status { Stop, Playing, PlayEnd, Error }
 
         const float OneShotSeconds = 1f;
 

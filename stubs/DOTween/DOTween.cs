@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace DG.Tweening
 {
-    public enum Ease { Linear, OutQuad, InBack, OutBack }
+    public enum Ease { OutQuad, InBack, OutBack }
 
     public static class DOTween
     {
@@ -75,10 +75,9 @@ namespace DG.Tweening
             const float s = 1.70158f;
             switch (ease)
             {
-                case Ease.OutQuad: return -t * (t - 2f);
                 case Ease.InBack: return t * t * ((s + 1f) * t - s);
                 case Ease.OutBack: t -= 1f; return t * t * ((s + 1f) * t + s) + 1f;
-                default: return t;
+                default: return -t * (t - 2f); // OutQuad
             }
         }
     }
@@ -88,7 +87,7 @@ namespace DG.Tweening
         readonly List<(float at, Tween tween, Action callback)> items = new List<(float, Tween, Action)>();
         float last = -1f; // local time already played
 
-        internal Sequence() : base(0f) { ease = Ease.Linear; }
+        internal Sequence() : base(0f) { }
 
         public Sequence Append(Tween t)
         {
@@ -134,7 +133,7 @@ namespace DG.Tweening
     {
         public static T SetEase<T>(this T t, Ease ease) where T : Tween { t.ease = ease; return t; }
 
-        // true: driven by unscaled time, so it plays while timeScale is 0.
+        // true: driven by unscaled time.
         public static T SetUpdate<T>(this T t, bool isIndependentUpdate) where T : Tween { t.isIndependentUpdate = isIndependentUpdate; return t; }
 
         public static T OnComplete<T>(this T t, Action action) where T : Tween { t.onComplete = action; return t; }

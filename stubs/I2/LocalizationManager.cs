@@ -56,7 +56,7 @@ namespace I2.Loc
             OnLocalizeEvent?.Invoke();
         }
 
-        public static List<string> GetAllLanguages(bool SkipDisabled = true) => new List<string>(names);
+        public static List<string> GetAllLanguages(bool SkipDisabled) => new List<string>(names);
 
         // The translation in the current (or the override) language; null for an unknown term or an empty cell.
         // With applyParameters, "{[NAME]}" is filled from the LocalizationParamsManager on localParametersRoot.
@@ -100,7 +100,7 @@ namespace I2.Loc
         readonly Dictionary<string, string> values = new Dictionary<string, string>();
 
         // localize: relabel the Localize's text at once.
-        public void SetParameterValue(string ParamName, string ParamValue, bool localize = true)
+        public void SetParameterValue(string ParamName, string ParamValue, bool localize)
         {
             values[ParamName] = ParamValue;
             var loc = localize ? GetComponent<Localize>() : null;
@@ -117,6 +117,6 @@ namespace I2.Loc
     [AttributeUsage(AttributeTargets.Field)]
     public class TermsPopup : Attribute
     {
-        public TermsPopup(string filter = "") { }
+        public TermsPopup(string filter) { }
     }
 }

@@ -31,12 +31,7 @@ namespace UnityEngine.InputSystem
         }
     }
 
-    // Host: its press control makes a tap, which the player treats as interact.
-    public class Touchscreen : InputDevice
-    {
-        public ButtonControl press { get; }
-        public Touchscreen() { press = new ButtonControl { device = this }; }
-    }
+    public class Touchscreen : InputDevice { }
 }
 
 namespace UnityEngine.InputSystem.Controls

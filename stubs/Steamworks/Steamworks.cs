@@ -41,9 +41,6 @@ namespace Steamworks
     {
         static readonly HashSet<string> achieved = new HashSet<string>();
 
-        // Host: the achievements set so far.
-        public static IReadOnlyCollection<string> Achieved => achieved;
-
         // Fails while the API is not initialized, as Steam does.
         public static bool SetAchievement(string pchName)
         {

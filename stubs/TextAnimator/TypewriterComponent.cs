@@ -16,7 +16,7 @@ namespace Febucci.TextAnimatorForUnity
 {
     public class TypewriterComponent : MonoBehaviour
     {
-        public float waitForNormalChars = 0.04f; // seconds per character
+        const float WaitForNormalChars = 0.04f; // seconds per character
         public UnityEvent<CharacterData> onCharacterVisible = new UnityEvent<CharacterData>();
 
         TMP_Text tmp;
@@ -51,7 +51,7 @@ namespace Febucci.TextAnimatorForUnity
                 // Tags right after the character go out with it.
                 while (rawPos < source.Length && TMP_Text.TagLength(source, rawPos) > 0) rawPos += TMP_Text.TagLength(source, rawPos);
                 tmp.text = source.Substring(0, rawPos);
-                timer -= waitForNormalChars;
+                timer -= WaitForNormalChars;
                 onCharacterVisible.Invoke(new CharacterData { index = shown++ });
                 if (source == null || tmp.text != source.Substring(0, rawPos)) { source = null; return; }
             }

@@ -19,7 +19,7 @@ namespace UnityEngine.Playables
         public PlayableGraph playableGraph => new PlayableGraph { data = graph };
 
         public void SetGenericBinding(Object key, Object value) => bindings[key] = value;
-        public Object GetGenericBinding(Object key) => bindings.TryGetValue(key, out Object v) ? v : null;
+        private Object GetGenericBinding(Object key) => bindings.TryGetValue(key, out Object v) ? v : null;
 
         public void Play()
         {

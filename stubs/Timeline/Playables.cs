@@ -15,7 +15,6 @@ namespace UnityEngine.Playables
         public virtual void OnBehaviourPlay(Playable playable, FrameData info) { }
         public virtual void OnBehaviourPause(Playable playable, FrameData info) { }
         public virtual void ProcessFrame(Playable playable, FrameData info, object playerData) { }
-        internal PlayableBehaviour Copy() => (PlayableBehaviour)MemberwiseClone();
     }
 
     public abstract class PlayableAsset : ScriptableObject
@@ -70,9 +69,8 @@ namespace UnityEngine.Playables
     {
         private Playable playable;
 
-        // With a template the behaviour starts as a copy of it, otherwise as a new one.
-        public static ScriptPlayable<T> Create(PlayableGraph graph, T template = null)
-            => new ScriptPlayable<T> { playable = Playable.Create(graph.data, template != null ? template.Copy() : new T()) };
+        public static ScriptPlayable<T> Create(PlayableGraph graph)
+            => new ScriptPlayable<T> { playable = Playable.Create(graph.data, new T()) };
 
         public T GetBehaviour() => (T)playable.node.behaviour;
         public static implicit operator Playable(ScriptPlayable<T> p) => p.playable;

@@ -16,15 +16,13 @@ namespace UnityEngine.Timeline
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class TrackClipTypeAttribute : Attribute
     {
-        public readonly Type inspectedType;
-        public TrackClipTypeAttribute(Type clipClass) { inspectedType = clipClass; }
+        public TrackClipTypeAttribute(Type clipClass) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class TrackBindingTypeAttribute : Attribute
     {
-        public readonly Type type;
-        public TrackBindingTypeAttribute(Type type) { this.type = type; }
+        public TrackBindingTypeAttribute(Type type) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -39,7 +37,6 @@ namespace UnityEngine.Timeline
         public double duration { get; set; }
         public double end => start + duration;
         public Object asset { get; set; }
-        public string displayName { get; set; }
     }
 
     public abstract class TrackAsset : ScriptableObject
@@ -49,7 +46,7 @@ namespace UnityEngine.Timeline
         // A new clip goes after the track's last clip, 5 s long (the host sets start and duration).
         public TimelineClip CreateClip<T>() where T : PlayableAsset, new()
         {
-            var clip = new TimelineClip { asset = CreateInstance<T>(), displayName = typeof(T).Name, duration = 5d };
+            var clip = new TimelineClip { asset = CreateInstance<T>(), duration = 5d };
             foreach (TimelineClip c in clips) clip.start = Math.Max(clip.start, c.end);
             clips.Add(clip);
             return clip;

@@ -122,7 +122,7 @@ namespace Cysharp.Threading.Tasks
         public static UniTask Yield(PlayerLoopTiming timing, CancellationToken cancellationToken = default)
             => PlayerLoopRunner.Run(() => true, cancellationToken);
 
-        public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale = false, PlayerLoopTiming delayTiming = PlayerLoopTiming.Update, CancellationToken cancellationToken = default)
+        public static UniTask Delay(int millisecondsDelay, bool ignoreTimeScale, PlayerLoopTiming delayTiming, CancellationToken cancellationToken)
             => Delay(TimeSpan.FromMilliseconds(millisecondsDelay), ignoreTimeScale, delayTiming, cancellationToken);
 
         // Counts game time (or unscaled time) frame by frame, from the frame after the call.

@@ -13,8 +13,6 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        public float speed = 1f;
-
         // Bools, ints and triggers are kept as numbers (true/set = 1).
         [NonSerialized] private readonly Dictionary<int, float> parameters = new Dictionary<int, float>();
         [NonSerialized] private readonly Dictionary<int, float> stateLengths = new Dictionary<int, float>();
@@ -46,7 +44,6 @@ namespace UnityEngine
 
         public bool GetBool(string name) => Get(name) != 0f;
         public float GetFloat(string name) => Get(name);
-        public int GetInteger(string name) => (int)Get(name);
         private float Get(string name) => parameters.TryGetValue(StringToHash(name), out float v) ? v : 0f;
 
         /// <summary>Host: the length in seconds of a state of this animator (1 s when not set).</summary>
@@ -61,7 +58,7 @@ namespace UnityEngine
         public void Update(float deltaTime)
         {
             float length = stateLengths.TryGetValue(state, out float l) && l > 0f ? l : 1f;
-            normalizedTime += deltaTime * speed / length;
+            normalizedTime += deltaTime / length;
         }
 
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer)

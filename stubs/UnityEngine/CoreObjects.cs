@@ -1,10 +1,8 @@
 // Stand-in for the Unity engine's object model (UnityEngine): Object with Unity's null rules, GameObject,
 // Component, Behaviour, MonoBehaviour and ScriptableObject, with the scene messages sent by EngineLoop.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 
 namespace UnityEngine
 {
@@ -26,11 +24,10 @@ namespace UnityEngine
         public override int GetHashCode() => instanceId;
         public override string ToString() => name;
 
-        public static void Destroy(Object obj, float t = 0f) { if (!IsNull(obj)) EngineLoop.QueueDestroy(obj); }
+        public static void Destroy(Object obj) { if (!IsNull(obj)) EngineLoop.QueueDestroy(obj); }
         public static void DestroyImmediate(Object obj) { if (!IsNull(obj)) EngineLoop.DestroyNow(obj); }
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
@@ -44,8 +41,7 @@ namespace UnityEngine
             => FindObjectsByType<T>(FindObjectsInactive.Exclude, sortMode);
         public static T[] FindObjectsByType<T>(FindObjectsInactive findObjectsInactive, FindObjectsSortMode sortMode) where T : Object
             => EngineLoop.Find<T>(findObjectsInactive == FindObjectsInactive.Include).ToArray();
-        public static T FindFirstObjectByType<T>(FindObjectsInactive findObjectsInactive = FindObjectsInactive.Exclude) where T : Object
-            => EngineLoop.Find<T>(findObjectsInactive == FindObjectsInactive.Include).FirstOrDefault();
+        public static T FindFirstObjectByType<T>() where T : Object => EngineLoop.Find<T>(false).FirstOrDefault();
     }
 
     public partial class ScriptableObject : Object
@@ -73,7 +69,6 @@ namespace UnityEngine
         }
 
         public Transform transform => (Transform)components[0];
-        public GameObject gameObject => this;
         public bool activeSelf => active;
         public bool activeInHierarchy => active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -103,11 +98,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() => transform.GetComponent<T>();
         public T[] GetComponents<T>() => transform.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => transform.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => transform.GetComponentsInChildren<T>(includeInactive);
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) => transform.GetComponentsInChildren(includeInactive, results);
-        public T GetComponentInParent<T>(bool includeInactive = false) => transform.GetComponentInParent<T>(includeInactive);
-        public bool TryGetComponent<T>(out T component) => transform.TryGetComponent(out component);
     }
 
     public partial class Component : Object
@@ -119,7 +110,6 @@ namespace UnityEngine
         public Transform transform => owner.transform;
 
         public T GetComponent<T>() => GetComponents<T>().FirstOrDefault();
-        public Component GetComponent(Type type) => owner.components.FirstOrDefault(c => !c.isDestroyed && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => owner.components.Where(c => !c.isDestroyed).OfType<T>().ToArray();
         public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
 

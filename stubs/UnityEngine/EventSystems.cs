@@ -4,15 +4,14 @@ using System.Linq;
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler { }
-    public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
-    public interface IPointerEnterHandler : IEventSystemHandler { void OnPointerEnter(PointerEventData eventData); }
-    public interface ISubmitHandler : IEventSystemHandler { void OnSubmit(BaseEventData eventData); }
-    public interface IMoveHandler : IEventSystemHandler { void OnMove(AxisEventData eventData); }
+    public interface IPointerClickHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IPointerEnterHandler { void OnPointerEnter(PointerEventData eventData); }
+    public interface ISubmitHandler { void OnSubmit(BaseEventData eventData); }
+    public interface IMoveHandler { void OnMove(AxisEventData eventData); }
 
     public class BaseEventData
     {
-        public GameObject selectedObject { get; set; }
+        public GameObject selectedObject { get; }
     }
 
     public class PointerEventData : BaseEventData { }
@@ -20,8 +19,8 @@ namespace UnityEngine.EventSystems
 
     /// <summary>
     /// Host: a pointer click or hover on a UI object, as the event system delivers it: only when the object is active in the
-    /// hierarchy and no CanvasGroup above blocks raycasts; goes to the nearest object (itself or up its parents) that has an
-    /// active, enabled handler, and to all of that object's handlers. Returns whether one got it.
+    /// hierarchy; goes to the nearest object (itself or up its parents) that has an active, enabled handler, and to all of
+    /// that object's handlers. Returns whether one got it.
     /// </summary>
     public static class UIEvents
     {
@@ -31,7 +30,6 @@ namespace UnityEngine.EventSystems
         private static bool Send<T>(GameObject target, Action<T> call)
         {
             if (target == null || !target.activeInHierarchy) return false;
-            if (!CanvasGroup.AllowAll(target.transform, g => g.blocksRaycasts)) return false;
             for (Transform t = target.transform; t != null; t = t.parent)
             {
                 T[] handlers = t.GetComponents<T>().Where(h => h is Behaviour b && b.isActiveAndEnabled).ToArray();

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum KeyCode { None = 0, Return = 13, Space = 32, KeypadEnter = 271, Mouse1 = 324 }
+    public enum KeyCode { Return = 13, Space = 32, KeypadEnter = 271, Mouse1 = 324 }
 
     public static class Input
     {

@@ -22,7 +22,7 @@ namespace UnityEngine
         public bool isTrigger;
 
         /// <summary>The body this collider moves with: on its object or a parent.</summary>
-        public Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
+        internal Rigidbody2D attachedRigidbody => GetComponentInParent<Rigidbody2D>(true);
 
         internal abstract Rect WorldRect { get; }
     }
@@ -30,7 +30,6 @@ namespace UnityEngine
     public sealed class BoxCollider2D : Collider2D
     {
         public Vector2 size = Vector2.one;
-        public Vector2 offset;
 
         static BoxCollider2D() => EngineLoop.Register(EngineLoop.Stage.Physics, Physics2DStep.Run);
 
@@ -40,7 +39,7 @@ namespace UnityEngine
             {
                 Vector3 s = transform.lossyScale, p = transform.position;
                 float w = Math.Abs(size.x * s.x), h = Math.Abs(size.y * s.y);
-                return new Rect(p.x + offset.x * s.x - w / 2f, p.y + offset.y * s.y - h / 2f, w, h);
+                return new Rect(p.x - w / 2f, p.y - h / 2f, w, h);
             }
         }
     }

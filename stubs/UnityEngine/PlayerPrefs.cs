@@ -14,8 +14,7 @@ namespace UnityEngine
             ? JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(FilePath))
             : new Dictionary<string, string>();
 
-        public static string GetString(string key, string defaultValue = "") => Data.TryGetValue(key, out string v) ? v : defaultValue;
-        public static bool HasKey(string key) => Data.ContainsKey(key);
+        public static string GetString(string key, string defaultValue) => Data.TryGetValue(key, out string v) ? v : defaultValue;
 
         // Unity writes on quit as well; a run here may end at any frame, so a change is written at once.
         public static void SetString(string key, string value) { Data[key] = value; Save(); }

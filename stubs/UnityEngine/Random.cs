@@ -1,11 +1,9 @@
-// Stand-in for the Unity engine's Random (UnityEngine): one seeded System.Random; InitState makes runs repeatable.
+// Stand-in for the Unity engine's Random (UnityEngine): one System.Random.
 namespace UnityEngine
 {
     public static class Random
     {
-        private static System.Random rng = new System.Random();
-
-        public static void InitState(int seed) => rng = new System.Random(seed);
+        private static readonly System.Random rng = new System.Random();
 
         /// <summary>0..1, both ends included (24-bit steps).</summary>
         public static float value => (float)(rng.Next(0, 16777217) / 16777216.0);

@@ -1,25 +1,22 @@
 // Stand-in for the Unity engine's rendering parts (UnityEngine): Camera, Screen, Canvas, textures, RectTransformUtility, SpriteRenderer, CanvasGroup.
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay }
 
-    /// <summary>The window size in pixels; the host may set it.</summary>
+    /// <summary>The window size in pixels.</summary>
     public static class Screen
     {
-        public static int width { get; set; } = 1920;
-        public static int height { get; set; } = 1080;
+        public static int width => 1920;
+        public static int height => 1080;
     }
 
     public class Texture : Object
     {
-        public int width { get; set; }
-        public int height { get; set; }
+        public int width { get; }
+        public int height { get; }
     }
 
-    public class RenderTexture : Texture
-    {
-        public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-    }
+    public class RenderTexture : Texture { }
 
     /// <summary>An orthographic camera centred on its transform.</summary>
     public sealed class Camera : Behaviour
@@ -78,20 +75,5 @@ namespace UnityEngine
     public sealed class CanvasGroup : Behaviour
     {
         public float alpha = 1f;
-        public bool interactable = true;
-        public bool blocksRaycasts = true;
-
-        /// <summary>False when an enabled group on the object or a parent says no.</summary>
-        internal static bool AllowAll(Transform t, System.Func<CanvasGroup, bool> allows)
-        {
-            for (; t != null; t = t.parent)
-            {
-                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
-                    if (g.enabled && !allows(g)) return false;
-                }
-            }
-            return true;
-        }
     }
 }

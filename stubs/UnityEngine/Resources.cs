@@ -1,4 +1,4 @@
-// Stand-in for the Unity engine's Resources, TextAsset and Sprite (UnityEngine): assets from the output folder Resources/ and host-registered ones.
+// Stand-in for the Unity engine's Resources and Sprite (UnityEngine): images from the output folder Resources/ and host-registered assets.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -10,7 +10,7 @@ namespace UnityEngine
     {
         private static Dictionary<string, List<Object>> assets;
 
-        /// <summary>Files under the output's Resources/ folder: images as Sprites, anything else as TextAssets, keyed by path without extension.</summary>
+        /// <summary>Images under the output's Resources/ folder as Sprites, keyed by path without extension.</summary>
         private static Dictionary<string, List<Object>> Assets
         {
             get
@@ -23,9 +23,8 @@ namespace UnityEngine
                 {
                     string name = Path.GetFileNameWithoutExtension(file);
                     string ext = Path.GetExtension(file).ToLowerInvariant();
-                    Object asset = ext == ".png" || ext == ".jpg" ? new Sprite() : new TextAsset(File.ReadAllText(file));
-                    asset.name = name;
-                    Register(Path.ChangeExtension(Path.GetRelativePath(root, file), null).Replace('\\', '/'), asset);
+                    if (ext != ".png" && ext != ".jpg") continue;
+                    Register(Path.ChangeExtension(Path.GetRelativePath(root, file), null).Replace('\\', '/'), new Sprite { name = name });
                 }
                 return assets;
             }
@@ -49,12 +48,6 @@ namespace UnityEngine
             return Assets.Where(p => path == "" || p.Key == path || p.Key.StartsWith(path + "/", StringComparison.Ordinal))
                 .SelectMany(p => p.Value.OfType<T>()).ToArray();
         }
-    }
-
-    public class TextAsset : Object
-    {
-        public TextAsset(string text) { this.text = text; }
-        public string text { get; }
     }
 
     /// <summary>A placeholder image: only its name (the host makes them with new Sprite { name = ... }).</summary>

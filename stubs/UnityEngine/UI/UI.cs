@@ -27,8 +27,7 @@ namespace UnityEngine.UI
     {
         public bool interactable = true;
 
-        /// <summary>Its own flag and every enabled CanvasGroup above it.</summary>
-        public bool IsInteractable() => interactable && CanvasGroup.AllowAll(transform, g => g.interactable);
+        public bool IsInteractable() => interactable;
     }
 
     public class Button : Selectable, IPointerClickHandler
@@ -48,26 +47,20 @@ namespace UnityEngine.UI
     {
         [Serializable] public class SliderEvent : UnityEvent<float> { }
 
-        public float minValue = 0f;
-        public float maxValue = 1f;
         public SliderEvent onValueChanged = new SliderEvent();
         [SerializeField] private float m_Value;
 
-        /// <summary>Setting clamps into min..max and, when the value changes, calls onValueChanged.</summary>
+        /// <summary>Setting clamps into 0..1 and, when the value changes, calls onValueChanged.</summary>
         public float value
         {
             get => m_Value;
-            set => Set(value, true);
-        }
-
-        public void SetValueWithoutNotify(float input) => Set(input, false);
-
-        private void Set(float input, bool notify)
-        {
-            float v = Mathf.Clamp(input, minValue, maxValue);
-            if (v == m_Value) return;
-            m_Value = v;
-            if (notify) onValueChanged.Invoke(v);
+            set
+            {
+                float v = Mathf.Clamp01(value);
+                if (v == m_Value) return;
+                m_Value = v;
+                onValueChanged.Invoke(v);
+            }
         }
     }
 }
