@@ -137,7 +137,8 @@ public static class Program
         Application.LogCallback onLog = (message, _, _) => answered |= message.Contains(scene.SheetLoader.name);
         Application.logMessageReceived += onLog;
         scene.SheetLoader.LoadFromSheet();
-        for (int i = 0; i < 600 && !answered; i++) EngineLoop.Frame(FrameTime);
+        var clock = System.Diagnostics.Stopwatch.StartNew();
+        while (!answered && clock.Elapsed.TotalSeconds < 10) EngineLoop.Frame(FrameTime);
         Application.logMessageReceived -= onLog;
         foreach (AchievementMaster m in masters.datas.OrderBy(m => m.order))
         {
