@@ -1,4 +1,4 @@
-// CSV reader shared by the stand-ins that read sheets (Google Sheets server, I2 Localization): RFC 4180 quotes, "" escapes.
+// Part of the stand-ins for the Google Sheets values API and I2 Localization: the CSV reader both use (RFC 4180 quotes, "" escapes).
 using System.Collections.Generic;
 using System.Text;
 

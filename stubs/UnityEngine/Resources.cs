@@ -1,34 +1,14 @@
-// Stand-in for the Unity engine's Resources and Sprite (UnityEngine): images from the output folder Resources/ and host-registered assets.
+// Stand-in for the Unity engine's Resources and Sprite (UnityEngine): assets by Resources path, placeholders the host registers.
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 
 namespace UnityEngine
 {
     public static class Resources
     {
-        private static Dictionary<string, List<Object>> assets;
-
-        /// <summary>Images under the output's Resources/ folder as Sprites, keyed by path without extension.</summary>
-        private static Dictionary<string, List<Object>> Assets
-        {
-            get
-            {
-                if (assets != null) return assets;
-                assets = new Dictionary<string, List<Object>>();
-                string root = Path.Combine(AppContext.BaseDirectory, "Resources");
-                if (!Directory.Exists(root)) return assets;
-                foreach (string file in Directory.EnumerateFiles(root, "*", SearchOption.AllDirectories))
-                {
-                    string name = Path.GetFileNameWithoutExtension(file);
-                    string ext = Path.GetExtension(file).ToLowerInvariant();
-                    if (ext != ".png" && ext != ".jpg") continue;
-                    Register(Path.ChangeExtension(Path.GetRelativePath(root, file), null).Replace('\\', '/'), new Sprite { name = name });
-                }
-                return assets;
-            }
-        }
+        // The art is not here: the host registers placeholder assets by their Resources path.
+        private static readonly Dictionary<string, List<Object>> Assets = new Dictionary<string, List<Object>>();
 
         /// <summary>Host: puts an asset at a Resources path (several at one path act as the sub-assets of one file, e.g. a sprite sheet).</summary>
         public static void Register(string path, Object asset)
