@@ -76,10 +76,10 @@ public class AchievementTests
             (hidden.nameTextUGUI.text, hidden.icon.sprite.name, hidden.unlockDateTextUGUI.text));
 
         Assert.Equal(0f, window.alpha);
-        SoundTests.Frames(15);
+        GameRun.Frames(0.25);
         Assert.True(window.gameObject.activeSelf && window.alpha == 1f);
         list.Close();
-        SoundTests.Frames(15);
+        GameRun.Frames(0.25);
         Assert.False(window.gameObject.activeSelf);
     }
 
@@ -102,7 +102,7 @@ public class AchievementTests
         AchievementNotificationManager.ShowNotification(Name.Achievement_Clear_Level1);
         AchievementNotificationManager.ShowNotification(Name.Achievement_Clear_Level2);
         AchievementNotificationManager.ShowNotification(Name.Achievement_Clear_Level3);
-        SoundTests.Frames(1);
+        GameRun.Frames(1.0 / 60);
         Assert.Equal(2, stack.childCount);
         var second = stack.GetChild(1).GetComponent<AchievementNotification>();
         Assert.Equal(("レベル2クリア", "レベル2をクリアする", "Achievement_Active"),
@@ -110,10 +110,10 @@ public class AchievementTests
         var rect = second.GetComponent<RectTransform>();
         Assert.InRange(rect.anchoredPosition.y, 40f, 59f);
 
-        SoundTests.Frames(60 * 3);
+        GameRun.Frames(3);
         Assert.Equal(60f, rect.anchoredPosition.y);
         Assert.Equal(1f, second.GetComponent<CanvasGroup>().alpha);
-        SoundTests.Frames(30);
+        GameRun.Frames(0.5);
         Assert.Equal(0, stack.childCount);
     }
 
@@ -140,7 +140,7 @@ public class AchievementTests
         PlayerPrefs.SetString("AchievementMasters_SheetId", "NoSuchSheet");
         PlayerPrefs.SetString("AchievementMasters_Api", "local-key");
         scene.SheetLoader.LoadFromSheet();
-        for (var clock = Stopwatch.StartNew(); !answered && clock.ElapsedMilliseconds < 10000;) SoundTests.Frames(1);
+        for (var clock = Stopwatch.StartNew(); !answered && clock.ElapsedMilliseconds < 10000;) GameRun.Frames(1.0 / 60);
         Assert.Equal(before, MasterManager.Instance.AchievementMasters.datas);
     }
 

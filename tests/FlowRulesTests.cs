@@ -6,6 +6,7 @@ using Cysharp.Threading.Tasks;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static GameRun;
 using ZalroFen;
 using Reason = GameDriver.GameEndReason;
 
@@ -30,7 +31,7 @@ public class FlowRulesTests
         Assert.Equal(GameFlowUI.ViewState.Result, scene.FlowUI.Current);
 
         scene.Driver.RequestExit();
-        Frames(0.1f);
+        Frames(0.1);
         scene.Driver.RequestStartGame();
         Frames(1);
         Assert.Equal(GameFlowUI.ViewState.Result, scene.FlowUI.Current);
@@ -60,7 +61,7 @@ public class FlowRulesTests
     [Fact]
     public void OnlyClearingTheHighestUnlockedLevelBelowTheCapUnlocksTheNext()
     {
-        string Level(int level, int max) => FlowTests.Shows(new GameRun().Saved(level, max).Play("wait 1", "click PlayButton", "wait 28", "show"))[0]["level"];
+        string Level(int level, int max) => Shows(new GameRun().Saved(level, max).Play("wait 1", "click PlayButton", "wait 28", "show"))[0]["level"];
 
         Assert.Equal("2/3", Level(2, 3));
         Assert.Equal("4/4", Level(3, 3));
@@ -133,7 +134,7 @@ public class FlowRulesTests
     private static void EndConditionsBody()
     {
         Scene scene = Boot();
-        Frames(0.1f);
+        Frames(0.1);
         Scene.Set(scene.Timer, "timeLimit", 0f); // the next tick is the time-up
         CustomerOrder customer = scene.Customers[0];
         var watcher = new GameEndConditionWatcher(scene.Timer, scene.Gauge, scene.Named["World"].GetComponent<CustomerOrderManager>(), 2);
@@ -180,10 +181,5 @@ public class FlowRulesTests
         Scene scene = Scene.Build();
         EngineLoop.LoadScene(scene.Roots.ToArray());
         return scene;
-    }
-
-    private static void Frames(float seconds)
-    {
-        for (int i = 0; i < Math.Round(seconds / Program.FrameTime); i++) EngineLoop.Frame(Program.FrameTime);
     }
 }

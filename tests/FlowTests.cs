@@ -1,16 +1,11 @@
 using System.Collections.Generic;
 using System.Linq;
 using Xunit;
+using static GameRun;
 
 // Jobs 2 to 5: a run from the title to the result and back, through the start's typed lines.
 public class FlowTests
 {
-    // The `show` lines of an output, each as its key=value fields.
-    internal static List<Dictionary<string, string>> Shows(string output) => output.Split('\n')
-        .Where(l => l.StartsWith("view="))
-        .Select(l => l.TrimEnd('\r').Split(" | ").Select(f => f.Split('=', 2)).ToDictionary(f => f[0], f => f[1]))
-        .ToList();
-
     [Fact]
     public void PlayFadesOutThenPlaysTheLevelsOpeningAndTicksTheRun()
     {

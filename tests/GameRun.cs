@@ -1,7 +1,9 @@
 // Runs the game as a new process would: a fresh load of the stand-ins, the game and the start (so every
 // static starts anew), with its own save folder, and returns what it printed.
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Loader;
 using Xunit;
@@ -14,6 +16,22 @@ public sealed class GameRun
     private readonly Context context = new Context();
 
     public string SaveDir { get; } = Path.Combine(Path.GetTempPath(), "cafe-tests", Guid.NewGuid().ToString("N"));
+
+    /// <summary>The `show` lines of an output, each as its key=value fields.</summary>
+    public static List<Dictionary<string, string>> Shows(string output) => output.Split('\n')
+        .Where(l => l.StartsWith("view="))
+        .Select(l => l.TrimEnd('\r').Split(" | ").Select(f => f.Split('=', 2)).ToDictionary(f => f[0], f => f[1]))
+        .ToList();
+
+    /// <summary>Inside a run (.Call): that many seconds of frames at the start's step, with an optional check after each.</summary>
+    public static void Frames(double seconds, Action each = null)
+    {
+        for (int i = 0; i < Math.Round(seconds * 60); i++)
+        {
+            UnityEngine.EngineLoop.Frame(Program.FrameTime);
+            each?.Invoke();
+        }
+    }
 
     /// <summary>Starts the program on the typed lines and returns its output.</summary>
     public string Play(params string[] lines) => Capture(() =>

@@ -4,6 +4,7 @@ using System.Linq;
 using TMPro;
 using UnityEngine;
 using Xunit;
+using static GameRun;
 using static PlayTests;
 using Object = UnityEngine.Object;
 

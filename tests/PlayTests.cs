@@ -9,6 +9,7 @@ using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.UI;
 using Xunit;
+using static GameRun;
 using Object = UnityEngine.Object;
 
 public class PlayTests
@@ -19,21 +20,11 @@ public class PlayTests
     internal static string[] Drag(int screenX, double sec) => new[] { $"press Point {screenX} 540", "press Click", FormattableString.Invariant($"wait {sec}"), "release Click" };
     internal static string[] Lines(params object[] parts) => parts.SelectMany(p => p as string[] ?? new[] { (string)p }).ToArray();
 
-    internal static List<Dictionary<string, string>> Shows(string output) => output.Split('\n')
-        .Where(l => l.StartsWith("view=")).Select(l => l.TrimEnd('\r').Split(" | ").ToDictionary(f => f[..f.IndexOf('=')], f => f[(f.IndexOf('=') + 1)..])).ToList();
     internal static float F(Dictionary<string, string> show, string key) => float.Parse(show[key], CultureInfo.InvariantCulture);
     internal static float Rise(List<Dictionary<string, string>> s, int from, int to, string key = "gauge") => F(s[to], key) - F(s[from], key);
 
     // Inside a run (.Call): the start on typed lines, then frames, input and objects.
     internal static void Run(params object[] parts) => Program.Run(new StringReader(string.Join("\n", Lines(parts))));
-    internal static void Frames(double sec, Action each = null)
-    {
-        for (int i = 0; i < Math.Round(sec * 60); i++)
-        {
-            EngineLoop.Frame(1f / 60f);
-            each?.Invoke();
-        }
-    }
     internal static void Press(string action)
     {
         InputAction a = Object.FindFirstObjectByType<PlayerInput>().actions.FindAction(action);

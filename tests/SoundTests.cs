@@ -76,14 +76,9 @@ public class SoundTests
     {
         Scene scene = Scene.Build();
         EngineLoop.LoadScene(scene.Roots.ToArray());
-        for (int i = 0; i < 600 && !SoundManager.IsInitialized; i++) Frames(1);
-        Frames(2);
+        for (int i = 0; i < 600 && !SoundManager.IsInitialized; i++) GameRun.Frames(1.0 / 60);
+        GameRun.Frames(2.0 / 60);
         Assert.True(SoundManager.IsInitialized);
         return scene;
-    }
-
-    internal static void Frames(int count)
-    {
-        for (int i = 0; i < count; i++) EngineLoop.Frame(1f / 60f);
     }
 }

@@ -8,15 +8,10 @@ using System.Text.Json;
 using I2.Loc;
 using UnityEngine;
 using Xunit;
+using static GameRun;
 
 public class TitleTests
 {
-    // The `show` lines of an output, each as its key=value fields.
-    internal static List<Dictionary<string, string>> Shows(string output) => output.Split('\n')
-        .Where(l => l.StartsWith("view="))
-        .Select(l => l.TrimEnd('\r').Split(" | ").Select(f => f.Split('=', 2)).ToDictionary(f => f[0], f => f[1]))
-        .ToList();
-
     internal static int Count(string output, string text) => output.Split(text).Length - 1;
 
     // Easy Save's file of a run, one part of it (PlayData or SystemData).
@@ -29,11 +24,6 @@ public class TitleTests
         EngineLoop.LoadScene(scene.Roots.ToArray());
         Frames(0.2);
         return scene;
-    }
-
-    internal static void Frames(double seconds)
-    {
-        for (int i = 0; i < Math.Round(seconds * 60); i++) EngineLoop.Frame(1f / 60f);
     }
 
     [Fact]
