@@ -6,6 +6,7 @@ namespace UnityEngine
 {
     public sealed class Rigidbody2D : Component
     {
+        // The game only ever zeroes it; bodies move by MovePosition.
         public Vector2 linearVelocity;
 
         public Vector2 position
@@ -45,7 +46,7 @@ namespace UnityEngine
     }
 
     /// <summary>
-    /// Each frame: bodies move by their velocity; then every pair of active, enabled box colliders that overlap, where one is
+    /// Each frame: every pair of active, enabled box colliders that overlap, where one is
     /// a trigger and they belong to different bodies (at least one), gets OnTriggerEnter2D when the overlap begins and
     /// OnTriggerExit2D when it ends (also when one is disabled or destroyed), on the colliders' objects and their bodies' objects.
     /// </summary>
@@ -55,11 +56,6 @@ namespace UnityEngine
 
         internal static void Run()
         {
-            foreach (Rigidbody2D body in Object.FindObjectsByType<Rigidbody2D>(FindObjectsSortMode.None))
-            {
-                if (body.linearVelocity != Vector2.zero) body.position += body.linearVelocity * Time.deltaTime;
-            }
-
             BoxCollider2D[] cols = Object.FindObjectsByType<BoxCollider2D>(FindObjectsSortMode.None);
             var now = new HashSet<(Collider2D, Collider2D)>();
             for (int i = 0; i < cols.Length; i++)
