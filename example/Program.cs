@@ -138,7 +138,12 @@ public static class Program
         Application.logMessageReceived += onLog;
         scene.SheetLoader.LoadFromSheet();
         var clock = System.Diagnostics.Stopwatch.StartNew();
-        while (!answered && clock.Elapsed.TotalSeconds < 10) EngineLoop.Frame(FrameTime);
+        while (!answered && clock.Elapsed.TotalSeconds < 10)
+        {
+            EngineLoop.Frame(FrameTime);
+            // Each waiting frame takes its frame time of real time, so the game's clock does not outrun the request.
+            System.Threading.Thread.Sleep(TimeSpan.FromSeconds(FrameTime));
+        }
         Application.logMessageReceived -= onLog;
         foreach (AchievementMaster m in masters.datas.OrderBy(m => m.order))
         {

@@ -12,11 +12,10 @@ using Name = ZalroFen.AchievementMaster.AchieveName;
 public class AchievementTests
 {
     [Fact]
-    public void StartSignsInToSteamAndLoadsTheMastersFromTheSheet()
+    public void LoadSheetReadsTheMastersFromTheSheet()
     {
         string output = new GameRun().Play("wait 0.5", "loadsheet");
 
-        Assert.Contains("[Steam] signed in", output);
         Assert.Contains("AchievementMastersSheetsLoader: 14 件読み込みました range=AchievementMasters!A:Z", output);
         Assert.Contains("master 8 Achievement_Ending_Toilet_Level6 \"禁じられたトイレ\" order=8 hidden=True/True/True", output);
     }
@@ -54,7 +53,7 @@ public class AchievementTests
     {
         Scene scene = SoundTests.Load();
         Assert.False(scene.Named["AchievementsButton"].activeSelf);
-        AchievementMasters masters = Icons();
+        AchievementMasters masters = MasterManager.Instance.AchievementMasters;
         masters.GetMaster(2).order = 100;
         var list = UnityEngine.Object.FindFirstObjectByType<AchievementList>();
         var window = scene.Named["AchievementWindow"].GetComponent<CanvasGroup>();
@@ -95,7 +94,7 @@ public class AchievementTests
     private static void NotificationBody()
     {
         SoundTests.Load();
-        AchievementMasters masters = Icons();
+        AchievementMasters masters = MasterManager.Instance.AchievementMasters;
         masters.datas.Remove(masters.GetMaster(Name.Achievement_Clear_Level3));
         Transform stack = AchievementNotificationManager.Instance.transform;
 
@@ -173,16 +172,4 @@ public class AchievementTests
     }
 
     private static (int, Name, int, bool, bool, bool) Row(AchievementMaster m) => (m.id, m.achieveName, m.order, m.nameHide, m.iconHide, m.explainHide);
-
-    // The masters' sheet names no icons: give them the scene's placeholder icons.
-    private static AchievementMasters Icons()
-    {
-        AchievementMasters masters = MasterManager.Instance.AchievementMasters;
-        foreach (AchievementMaster m in masters.datas)
-        {
-            m.activeIcon = Resources.Load<Sprite>("Icons/Achievement_Active");
-            m.inactiveIcon = Resources.Load<Sprite>("Icons/Achievement_Inactive");
-        }
-        return masters;
-    }
 }

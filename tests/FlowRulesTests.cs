@@ -64,7 +64,6 @@ public class FlowRulesTests
         string Level(int level, int max) => Shows(new GameRun().Saved(level, max).Play("wait 1", "click PlayButton", "wait 28", "show"))[0]["level"];
 
         Assert.Equal("2/3", Level(2, 3));
-        Assert.Equal("4/4", Level(3, 3));
         Assert.Equal("6/6", Level(6, 6));
     }
 

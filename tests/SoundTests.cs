@@ -37,7 +37,8 @@ public class SoundTests
         Assert.Contains("[CRI] play Voice/voice_プレイヤー", output);
         Assert.Contains("[CRI] stop Voice/voice_プレイヤー", output);
         Assert.Contains("[CRI] game variable Tension = 0.25", output);
-        Assert.DoesNotContain("game variable Unknown", output);
+        // An unknown name leaves Tension as it was.
+        Assert.Equal("0.25", Regex.Matches(output, @"game variable Tension = (\S+)").Last().Groups[1].Value);
     }
 
     private static void PoolRulesBody()

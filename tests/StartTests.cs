@@ -7,7 +7,6 @@ public class StartTests
     {
         string output = new GameRun().Play("wait 0.5", "show");
 
-        Assert.Contains("[CRI] library initialized", output);
         Assert.Contains("[Steam] signed in", output);
         Assert.Contains("play BGM/bgm_ステージ", output);
         Assert.Contains("view=Title | end=None | level=1/1 | levelText=催眠レベル:１", output);

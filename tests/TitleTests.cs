@@ -41,7 +41,7 @@ public class TitleTests
         Assert.Equal("2/2|催眠レベル:２", $"{s[0]["level"]}|{s[0]["levelText"]}");
         Assert.Equal("1/2", s[1]["level"]);
         Assert.Equal(3, Count(output, "play SE/se_ボタン_決定")); // only the visible arrows took a click
-        Assert.Equal("2/2|催眠レベル:2|English", $"{s[2]["level"]}|{s[2]["levelText"]}|{s[2]["language"]}");
+        Assert.Equal("2/2|Hypnosis level: 2|English", $"{s[2]["level"]}|{s[2]["levelText"]}|{s[2]["language"]}");
         Assert.Equal("Invincible mode: OFF|Ignore time limit: OFF", $"{s[2]["invincible"]}|{s[2]["ignoreTimeLimit"]}");
         Assert.Equal("Invincible mode: ON|Ignore time limit: ON", $"{s[3]["invincible"]}|{s[3]["ignoreTimeLimit"]}");
         Assert.Equal(6, Count(output, "play SE/se_ボタン_選択"));

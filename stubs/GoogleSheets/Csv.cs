@@ -1,10 +1,10 @@
-// Part of the stand-ins for the Google Sheets values API and I2 Localization: the CSV reader both use (RFC 4180 quotes, "" escapes).
+// Part of the stand-ins for the Google Sheets values API and I2 Localization: the CSV reader both use, and the example scene's master asset too (RFC 4180 quotes, "" escapes).
 using System.Collections.Generic;
 using System.Text;
 
 namespace GoogleSheets
 {
-    internal static class Csv
+    public static class Csv
     {
         public static List<string[]> Parse(string text)
         {

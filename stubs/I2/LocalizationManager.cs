@@ -17,24 +17,16 @@ namespace I2.Loc
 
         static LocalizationManager()
         {
-            string path = Path.Combine(AppContext.BaseDirectory, "Resources", "I2Languages.csv");
-            if (!File.Exists(path)) { Debug.LogWarning("I2: " + path + " not found"); return; }
-            var rows = GoogleSheets.Csv.Parse(File.ReadAllText(path));
-            if (rows.Count == 0) return;
+            var rows = GoogleSheets.Csv.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "Resources", "I2Languages.csv")));
             // Language columns: "Name [code]".
             for (int c = 1; c < rows[0].Length; c++)
             {
                 string h = rows[0][c];
                 int b = h.IndexOf('[');
-                names.Add(b < 0 ? h.Trim() : h.Substring(0, b).Trim());
-                codes.Add(b < 0 ? "" : h.Substring(b + 1).TrimEnd(']', ' '));
+                names.Add(h.Substring(0, b).Trim());
+                codes.Add(h.Substring(b + 1).TrimEnd(']', ' '));
             }
-            for (int r = 1; r < rows.Count; r++)
-            {
-                var t = new string[names.Count];
-                for (int c = 0; c < t.Length; c++) t[c] = c + 1 < rows[r].Length ? rows[r][c + 1] : "";
-                terms[rows[r][0]] = t;
-            }
+            for (int r = 1; r < rows.Count; r++) terms[rows[r][0]] = rows[r][1..];
         }
 
         public static string CurrentLanguage
@@ -58,17 +50,14 @@ namespace I2.Loc
 
         public static List<string> GetAllLanguages(bool SkipDisabled) => new List<string>(names);
 
-        // The translation in the current (or the override) language; null for an unknown term or an empty cell.
+        // The translation in the current language; null for an unknown term.
         // With applyParameters, "{[NAME]}" is filled from the LocalizationParamsManager on localParametersRoot.
         public static string GetTranslation(string Term, bool FixForRTL = true, int maxLineLengthAfterFix = 0, bool ignoreRTLnumbers = true,
             bool applyParameters = false, GameObject localParametersRoot = null, string overrideLanguage = null, bool allowLocalizedParameters = true)
         {
-            if (Term == null || !terms.TryGetValue(Term, out var t)) return null;
-            int lang = overrideLanguage != null ? names.IndexOf(overrideLanguage) : current;
-            if (lang < 0 || string.IsNullOrEmpty(t[lang])) return null;
-            string s = t[lang];
-            var pm = applyParameters && localParametersRoot != null ? localParametersRoot.GetComponent<LocalizationParamsManager>() : null;
-            return pm != null ? pm.Apply(s) : s;
+            if (!terms.TryGetValue(Term, out var t)) return null;
+            var pm = applyParameters ? localParametersRoot.GetComponent<LocalizationParamsManager>() : null;
+            return pm != null ? pm.Apply(t[current]) : t[current];
         }
     }
 
@@ -77,13 +66,8 @@ namespace I2.Loc
     {
         public string Term;
 
-        public void OnLocalize()
-        {
-            var label = GetComponent<TMP_Text>();
-            if (label == null || string.IsNullOrEmpty(Term)) return;
-            string s = LocalizationManager.GetTranslation(Term, applyParameters: true, localParametersRoot: gameObject);
-            if (s != null) label.text = s;
-        }
+        public void OnLocalize() =>
+            GetComponent<TMP_Text>().text = LocalizationManager.GetTranslation(Term, applyParameters: true, localParametersRoot: gameObject);
 
         void OnEnable()
         {
@@ -103,8 +87,7 @@ namespace I2.Loc
         public void SetParameterValue(string ParamName, string ParamValue, bool localize)
         {
             values[ParamName] = ParamValue;
-            var loc = localize ? GetComponent<Localize>() : null;
-            if (loc != null) loc.OnLocalize();
+            if (localize) GetComponent<Localize>().OnLocalize();
         }
 
         internal string Apply(string s)
