@@ -19,9 +19,9 @@ public sealed class CustomerOrderManager : MonoBehaviour, IInitializable
     public Observable<CustomerOrder> OrderCanceled => orderCanceled;
     public bool HasAnyActiveOrder => hasAnyActiveOrder.Value;
     /// <summary>
-    /// Each read builds a new read-only wrapper, so callers should keep the instance they get.
+    /// The order flag itself, read-only to its readers.
     /// </summary>
-    public ReadOnlyReactiveProperty<bool> HasAnyActiveOrderRP => hasAnyActiveOrder.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<bool> HasAnyActiveOrderRP => hasAnyActiveOrder;
 
     public void Init()
     {

@@ -29,13 +29,13 @@ public sealed class GameTimer : MonoBehaviour, IInitializable, ITickableAsync, I
     public float TimeLimit => timeLimit;
 
     /// <summary>経過時間（秒）</summary>
-    public ReadOnlyReactiveProperty<float> Elapsed => elapsed.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<float> Elapsed => elapsed;
 
     /// <summary>残り時間（秒）</summary>
-    public ReadOnlyReactiveProperty<float> Remaining => remaining.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<float> Remaining => remaining;
 
     /// <summary>残り時間率（0～1）</summary>
-    public ReadOnlyReactiveProperty<float> Remaining01 => remaining01.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<float> Remaining01 => remaining01;
 
     /// <summary>制限時間に達した瞬間に発火</summary>
     public Observable<Unit> TimeUp => timeUp;

@@ -16,9 +16,9 @@ public sealed class PeeGaugeModel : MonoBehaviour, IResettable
 
     public float Max => max;
     /// <summary>
-    /// A new read-only wrapper is made on each access.
+    /// The gauge value itself, read-only to its readers.
     /// </summary>
-    public ReadOnlyReactiveProperty<float> Current => current.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<float> Current => current;
     public float Value => current.Value;
     public float AchievementValue => achievementValue;
 

@@ -10,7 +10,7 @@ public sealed class PlayerBusyModel : MonoBehaviour, IInitializable
     private readonly ReactiveProperty<bool> isBusy = new(false);
 
     public bool IsBusy => isBusy.Value;
-    public ReadOnlyReactiveProperty<bool> IsBusyRP => isBusy.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<bool> IsBusyRP => isBusy;
 
     public void Init()
     {

@@ -24,7 +24,7 @@ public sealed class PlayerDeliveryInteractor : MonoBehaviour, IInitializable, IT
     private CompositeDisposable targetDisposables;
 
     public Observable<Unit> OrderCompleted => orderCompleted;
-    public ReadOnlyReactiveProperty<bool> CanDeliver => canDeliver.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<bool> CanDeliver => canDeliver;
 
     public bool IsInFrontOfCustomer => currentTarget != null;
     public CustomerOrder CurrentTarget => currentTarget;
@@ -109,10 +109,11 @@ public sealed class PlayerDeliveryInteractor : MonoBehaviour, IInitializable, IT
     {
         // The condition may sit on the collider's object, a parent or a child; the CustomerOrder
         // must be on the same object as the condition.
-        var cond =
-            other.GetComponent<InteractableCompositeCondition>()
-            ?? other.GetComponentInParent<InteractableCompositeCondition>()
-            ?? other.GetComponentInChildren<InteractableCompositeCondition>();
+        var cond = other.GetComponent<InteractableCompositeCondition>();
+        if (cond == null)
+            cond = other.GetComponentInParent<InteractableCompositeCondition>();
+        if (cond == null)
+            cond = other.GetComponentInChildren<InteractableCompositeCondition>();
 
         if (cond == null) return;
 
@@ -129,10 +130,11 @@ public sealed class PlayerDeliveryInteractor : MonoBehaviour, IInitializable, IT
     {
         if (currentTarget == null) return;
 
-        var cond =
-            other.GetComponent<InteractableCompositeCondition>()
-            ?? other.GetComponentInParent<InteractableCompositeCondition>()
-            ?? other.GetComponentInChildren<InteractableCompositeCondition>();
+        var cond = other.GetComponent<InteractableCompositeCondition>();
+        if (cond == null)
+            cond = other.GetComponentInParent<InteractableCompositeCondition>();
+        if (cond == null)
+            cond = other.GetComponentInChildren<InteractableCompositeCondition>();
 
         if (cond == null) return;
 

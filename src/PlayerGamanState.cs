@@ -19,7 +19,7 @@ public sealed class PlayerGamanState : MonoBehaviour, IInitializable
     private CompositeDisposable disposable;
 
     public bool IsGaman => isGaman.Value;
-    public ReadOnlyReactiveProperty<bool> IsGamanRP => isGaman.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<bool> IsGamanRP => isGaman;
 
     public void Init()
     {

@@ -72,6 +72,11 @@ public sealed class PlayerMoveAgent2D : MonoBehaviour, IInitializable, ITickable
     /// physics has displaced it noticeably.
     /// </summary>
     private Vector2 simulatedPos;
+    /// <summary>
+    /// Set by MovePosition and cleared by the physics step that applies it; until then the body
+    /// still reports its old position.
+    /// </summary>
+    private bool movePending;
     private bool isMoveLocked;
     private Vector3 initialPosition;
 
@@ -161,6 +166,12 @@ public sealed class PlayerMoveAgent2D : MonoBehaviour, IInitializable, ITickable
     {
         if (driver != null)
             driver.FlowRequested -= OnDriverFlowRequested;
+    }
+
+    private void FixedUpdate()
+    {
+        // The physics step right after this applies the last MovePosition.
+        movePending = false;
     }
 
     private void OnDriverFlowRequested(GameDriver.GameFlowRequest req)
@@ -279,7 +290,7 @@ public sealed class PlayerMoveAgent2D : MonoBehaviour, IInitializable, ITickable
 
         // Squared distance; a threshold of 0.0001 means 0.01 world units of drift.
         var pos = (rb.position - simulatedPos).sqrMagnitude;
-        if (pos > 0.0001f)
+        if (!movePending && pos > 0.0001f)
             simulatedPos = rb.position;
 
         if (!isMouseHolding && !isAxisMoving)
@@ -320,6 +331,7 @@ public sealed class PlayerMoveAgent2D : MonoBehaviour, IInitializable, ITickable
 
         simulatedPos += dir * (currentSpeed * ticks);
         rb.MovePosition(simulatedPos);
+        movePending = true;
 
         float dirX = dir.x;
         // Animator Direction is 1 for right or straight vertical, 0 for left.

@@ -51,7 +51,7 @@ public sealed class PlayerToiletInteractor : MonoBehaviour, IInitializable, ITic
     /// Each read wraps the property in a new read-only view, so hold the result instead of reading
     /// it every frame.
     /// </summary>
-    public ReadOnlyReactiveProperty<bool> IsBlockedByHypnosisLevel4RuleRP => isBlockedByHypnosisLevel4Rule.ToReadOnlyReactiveProperty();
+    public ReadOnlyReactiveProperty<bool> IsBlockedByHypnosisLevel4RuleRP => isBlockedByHypnosisLevel4Rule;
 
     private const int HypnosisLevelNoToiletWhenOrder = 4;
     private const int HypnosisLevelGameOverOnToilet = 6;
@@ -274,10 +274,11 @@ public sealed class PlayerToiletInteractor : MonoBehaviour, IInitializable, ITic
     private void OnTriggerEnter2D(Collider2D other)
     {
         // The condition may sit on the collider, a parent or a child, checked in that order.
-        var ic =
-            other.GetComponent<InteractableCompositeCondition>() ??
-            other.GetComponentInParent<InteractableCompositeCondition>() ??
-            other.GetComponentInChildren<InteractableCompositeCondition>();
+        var ic = other.GetComponent<InteractableCompositeCondition>();
+        if (ic == null)
+            ic = other.GetComponentInParent<InteractableCompositeCondition>();
+        if (ic == null)
+            ic = other.GetComponentInChildren<InteractableCompositeCondition>();
 
         if (ic == null)
             return;
@@ -292,10 +293,11 @@ public sealed class PlayerToiletInteractor : MonoBehaviour, IInitializable, ITic
 
     private void OnTriggerExit2D(Collider2D other)
     {
-        var ic =
-            other.GetComponent<InteractableCompositeCondition>() ??
-            other.GetComponentInParent<InteractableCompositeCondition>() ??
-            other.GetComponentInChildren<InteractableCompositeCondition>();
+        var ic = other.GetComponent<InteractableCompositeCondition>();
+        if (ic == null)
+            ic = other.GetComponentInParent<InteractableCompositeCondition>();
+        if (ic == null)
+            ic = other.GetComponentInChildren<InteractableCompositeCondition>();
 
         if (ic == null)
             return;

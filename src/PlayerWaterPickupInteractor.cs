@@ -79,10 +79,11 @@ public sealed class PlayerWaterPickupInteractor : MonoBehaviour, IInitializable,
         // The latest entered server wins when triggers overlap.
         currentServer = server;
 
-        currentInteractable =
-            other.GetComponent<InteractableCompositeCondition>() ??
-            other.GetComponentInParent<InteractableCompositeCondition>() ??
-            other.GetComponentInChildren<InteractableCompositeCondition>();
+        currentInteractable = other.GetComponent<InteractableCompositeCondition>();
+        if (currentInteractable == null)
+            currentInteractable = other.GetComponentInParent<InteractableCompositeCondition>();
+        if (currentInteractable == null)
+            currentInteractable = other.GetComponentInChildren<InteractableCompositeCondition>();
     }
 
     private void OnTriggerExit2D(Collider2D other)

@@ -67,8 +67,8 @@ public class AchievementTests
         AchievementNode hidden = nodes.GetChild(6).GetComponent<AchievementNode>();
         Assert.Equal(("秘密の実績", "Achievement_Hidden", "この実績の詳細はアンロック時に解放される"),
             (hidden.nameTextUGUI.text, hidden.icon.sprite.name, hidden.explainTextUGUI.text));
-        Assert.Equal(("0/14", "0%"), (scene.Named["AchievementCount"].GetComponent<TMPro.TextMeshProUGUI>().text,
-            scene.Named["AchievementPercent"].GetComponent<TMPro.TextMeshProUGUI>().text));
+        var (count, percent) = (scene.Named["AchievementCount"].GetComponent<TMPro.TextMeshProUGUI>(), scene.Named["AchievementPercent"].GetComponent<TMPro.TextMeshProUGUI>());
+        Assert.Equal(("0/14", "0%"), (count.text, percent.text));
         // An unlocked node: its own name, icon and date.
         hidden.Init(masters.GetMaster(8), new DateTime(2025, 3, 4, 9, 5, 0));
         Assert.Equal(("レベル6のトイレ", "Achievement_Active", "アンロックした日: 2025年03月04日 09:05"),
@@ -80,6 +80,10 @@ public class AchievementTests
         list.Close();
         GameRun.Frames(0.25);
         Assert.False(window.gameObject.activeSelf);
+        // With no masters the list shows none of none.
+        masters.datas.Clear();
+        list.Open();
+        Assert.Equal(("0/0", "0%", 0f), (count.text, percent.text, scene.Named["AchievementBarGauge"].GetComponent<Image>().rectTransform.sizeDelta.x));
     }
 
     [Fact]

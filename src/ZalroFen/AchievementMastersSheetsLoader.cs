@@ -120,8 +120,8 @@ namespace ZalroFen
                 return defaultValue;
 
             // Case-insensitive; a numeric string also parses here, so an undefined number such as
-            // "99" is returned as it is and never reaches the IsDefined check.
-            if (Enum.TryParse(value, true, out AchievementMaster.AchieveName result))
+            // "99" falls through to the default below.
+            if (Enum.TryParse(value, true, out AchievementMaster.AchieveName result) && Enum.IsDefined(typeof(AchievementMaster.AchieveName), result))
                 return result;
 
             // 表計算側の単純な番号入力を壊さないための互換処理。

@@ -9,6 +9,7 @@ namespace ZalroFen
         public static AchievementNotificationManager Instance { get; private set; }
         [SerializeField] private AchievementNotification notificationPrefab;
         private List<AchievementNotification> notificationQueue = new List<AchievementNotification>();
+        private int nextSlot;
 
         private float notificationHeight;
         private float NotificationHeight
@@ -71,9 +72,12 @@ namespace ZalroFen
             notification.explainTextUGUI.text = AchievementLocalization.GetExplain(master);
 
             // The notice slides in from 20 units below its slot; each slot is one prefab height
-            // above the last.
-            Vector2 hidePos = new Vector2(0, Instance.notificationQueue.Count * Instance.NotificationHeight - 20);
-            Vector2 pos = new Vector2(0, Instance.notificationQueue.Count * Instance.NotificationHeight);
+            // above the last. Slots keep climbing while any notice is shown, so a new one never
+            // lands on a notice still visible, and start from the bottom once all are gone.
+            int slot = Instance.notificationQueue.Count == 0 ? 0 : Instance.nextSlot;
+            Instance.nextSlot = slot + 1;
+            Vector2 hidePos = new Vector2(0, slot * Instance.NotificationHeight - 20);
+            Vector2 pos = new Vector2(0, slot * Instance.NotificationHeight);
             RectTransform rt = notification.GetComponent<RectTransform>();
             CanvasGroup cg = notification.GetComponent<CanvasGroup>();
 
@@ -85,8 +89,6 @@ namespace ZalroFen
                 .AppendCallback(() => Instance.HideOldestNotification())
                 .SetUpdate(true);
 
-            // It is added after the positions are worked out, so the current count is this
-            // notice's slot index.
             Instance.notificationQueue.Add(notification);
         }
 

@@ -67,8 +67,8 @@ namespace ZalroFen
             if (!playOnMove) return;
             if (!IsInteractable()) return;
 
-            // このオブジェクトに移動してきた瞬間だけ鳴らしたい場合の保険
-            if (eventData.selectedObject == gameObject) return;
+            // 移動イベントは選択中のオブジェクトに届くため、それ以外に届いたものでは鳴らさない
+            if (eventData.selectedObject != gameObject) return;
 
             Play(selectSe);
         }

@@ -16,8 +16,7 @@ namespace ZalroFen
         public void SetValue(float value)
         {
             Debug.Log("SetValue");
-            // The value is clamped, so a NaN or an overflowing ratio stays in the range the width
-            // needs.
+            // The value is clamped, so an overflowing ratio stays in the range the width needs.
             value = Mathf.Clamp01(value);
 
             Debug.Log(value);

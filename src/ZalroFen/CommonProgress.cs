@@ -22,9 +22,9 @@ namespace ZalroFen
         {
             Debug.Log($"SetValue: {now},{max}");
 
-            // When max is 0 the ratio is NaN or infinite, and the texts below show a nonsense
-            // percent.
-            bar.SetValue(now / max);
+            // With a max of 0 (an empty list) the ratio is 0 rather than a division by zero.
+            float ratio = max > 0f ? now / max : 0f;
+            bar.SetValue(ratio);
 
             if (numberTextUGUI != null)
             {
@@ -35,7 +35,7 @@ namespace ZalroFen
             {
                 // The percent is floored, so 2 of 3 shows 66%, and 100% appears only when all are
                 // done.
-                percentTextUGUI.text = $"{(int)Mathf.Floor(now / max * 100)}%";
+                percentTextUGUI.text = $"{(int)Mathf.Floor(ratio * 100)}%";
             }
         }
     }

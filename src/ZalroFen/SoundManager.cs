@@ -171,8 +171,10 @@ namespace ZalroFen
             UpdateVolume();
         }
 
-        private void Start()
+        private async void Start()
         {
+            // The game variables exist only once the library is up, as Awake waits for.
+            await WaitForInitializeAsync();
             {
                 // Game variable ids and names are cached once here, so ChangeGameVariable can look
                 // them up by name without asking the library again.
