@@ -106,6 +106,8 @@ public sealed class PeeGaugeUI : MonoBehaviour, IInitializable
 
         if (pixelAdjusted.height <= 0f || unitRectHeight <= 0f) return 1f;
 
-        return unitRectHeight / pixelAdjusted.height;
+        // The adjusted rect is in local units; the canvas scale factor turns its height into
+        // screen pixels.
+        return unitRectHeight / (pixelAdjusted.height * canvas.scaleFactor);
     }
 }

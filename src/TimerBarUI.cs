@@ -134,7 +134,7 @@ public sealed class TimerBarUI : MonoBehaviour, IInitializable
         // therefore rounds on the unit grid.
         if (pixelRect.width <= 0f || rectWidth <= 0f) return 1f;
 
-        // 1px = rectWidth / pixelRect.width（local単位）
-        return rectWidth / pixelRect.width;
+        // 1px = rectWidth / (pixelRect.width × scaleFactor)（pixelRect は local 単位、scaleFactor で画面ピクセルに直す）
+        return rectWidth / (pixelRect.width * canvas.scaleFactor);
     }
 }

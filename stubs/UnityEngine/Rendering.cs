@@ -42,17 +42,19 @@ namespace UnityEngine
     {
         public RenderMode renderMode = RenderMode.ScreenSpaceOverlay;
         public Camera worldCamera;
+        /// <summary>Screen pixels per canvas unit (what a canvas scaler sets).</summary>
+        public float scaleFactor = 1f;
     }
 
     public static class RectTransformUtility
     {
-        /// <summary>The rect in screen pixels (local rect times the lossy scale, edges rounded to whole pixels).</summary>
+        /// <summary>The local rect with its edges moved onto whole screen pixels (overlay canvases use screen pixels as world units).</summary>
         public static Rect PixelAdjustRect(RectTransform rectTransform, Canvas canvas)
         {
             Rect r = rectTransform.rect;
             Vector3 s = rectTransform.lossyScale;
-            float x0 = Mathf.Round(r.xMin * s.x), x1 = Mathf.Round(r.xMax * s.x);
-            float y0 = Mathf.Round(r.yMin * s.y), y1 = Mathf.Round(r.yMax * s.y);
+            float x0 = Mathf.Round(r.xMin * s.x) / s.x, x1 = Mathf.Round(r.xMax * s.x) / s.x;
+            float y0 = Mathf.Round(r.yMin * s.y) / s.y, y1 = Mathf.Round(r.yMax * s.y) / s.y;
             return new Rect(x0, y0, x1 - x0, y1 - y0);
         }
 
