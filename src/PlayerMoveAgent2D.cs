@@ -289,8 +289,8 @@ public sealed class PlayerMoveAgent2D : MonoBehaviour, IInitializable, ITickable
             SetMoveLocked(false, true);
 
         // Squared distance; a threshold of 0.0001 means 0.01 world units of drift.
-        var pos = (rb.position - simulatedPos).sqrMagnitude;
-        if (!movePending && pos > 0.0001f)
+        var driftSqr = (rb.position - simulatedPos).sqrMagnitude;
+        if (!movePending && driftSqr > 0.0001f)
             simulatedPos = rb.position;
 
         if (!isMouseHolding && !isAxisMoving)
@@ -333,9 +333,8 @@ public sealed class PlayerMoveAgent2D : MonoBehaviour, IInitializable, ITickable
         rb.MovePosition(simulatedPos);
         movePending = true;
 
-        float dirX = dir.x;
         // Animator Direction is 1 for right or straight vertical, 0 for left.
-        lastDirection = dirX >= 0 ? 1 : 0;
+        lastDirection = dir.x >= 0 ? 1 : 0;
         UpdateAnimator(true, lastDirection);
     }
 

@@ -48,8 +48,7 @@ public sealed class PlayerToiletInteractor : MonoBehaviour, IInitializable, ITic
 
     public bool IsBlockedByHypnosisLevel4Rule => isBlockedByHypnosisLevel4Rule.Value;
     /// <summary>
-    /// Each read wraps the property in a new read-only view, so hold the result instead of reading
-    /// it every frame.
+    /// The block flag itself, read-only to its readers.
     /// </summary>
     public ReadOnlyReactiveProperty<bool> IsBlockedByHypnosisLevel4RuleRP => isBlockedByHypnosisLevel4Rule;
 

@@ -24,8 +24,8 @@ namespace ZalroFen
             Debug.Log(value);
             // The width is a share of the background: a background 200 wide at 0.25 gives 50. The
             // height is left as it is.
-            Vector2 pos = new Vector2(bgImage.rectTransform.rect.width * value, gaugeImage.rectTransform.sizeDelta.y);
-            gaugeImage.rectTransform.sizeDelta = pos;
+            Vector2 size = new Vector2(bgImage.rectTransform.rect.width * value, gaugeImage.rectTransform.sizeDelta.y);
+            gaugeImage.rectTransform.sizeDelta = size;
         }
     }
 }

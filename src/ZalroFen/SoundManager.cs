@@ -203,9 +203,9 @@ namespace ZalroFen
             m_ses = new();
             for (int i = 0; i < m_seMax; i++)
             {
-                CriAtomSource ses = gameObject.AddComponent<CriAtomSource>();
-                ses.cueSheet = "SE";
-                m_ses.Add(ses);
+                CriAtomSource se = gameObject.AddComponent<CriAtomSource>();
+                se.cueSheet = "SE";
+                m_ses.Add(se);
             }
 
             // ボイス
