@@ -3,7 +3,7 @@ using System.Linq;
 using Xunit;
 using static GameRun;
 
-// Jobs 2 to 5: a run from the title to the result and back, through the start's typed lines.
+// A run from the title to the result and back, through the start's typed lines.
 public class FlowTests
 {
     [Fact]

@@ -1,4 +1,4 @@
-// The rules the play jobs rest on: an order's timeout, blink and chance; the level rules at and off their level.
+// The rules play rests on: an order's timeout, blink and chance; the level rules at and off their level.
 using System;
 using System.Linq;
 using TMPro;

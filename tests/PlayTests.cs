@@ -1,4 +1,4 @@
-// Jobs 6–11 (walking, water, serving, orders, gauge, toilet), each run from the start's typed lines.
+// Walking, water, serving, orders, the gauge and the toilet, each run from the start's typed lines.
 // Scene: 1 px = 1 world unit, screen x 960 = world x 0; server -600, customers -200/150/500, toilet 800.
 using System;
 using System.Collections.Generic;

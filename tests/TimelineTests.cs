@@ -1,4 +1,4 @@
-// Jobs 13 and 14: timelines (fast-forward, skips) and typed-out messages, then the rules they rest on.
+// Timelines (fast-forward, skips) and typed-out messages, then the rules they rest on.
 using System.Linq;
 using UnityEngine;
 using UnityEngine.Playables;

@@ -1,4 +1,4 @@
-// Jobs 12 and 17: the title's options (level, language, two flags, volume) and their saved data across a restart,
+// The title's options (level, language, two flags, volume) and their saved data across a restart,
 // then the rules they rest on.
 using System;
 using System.Collections.Generic;
